@@ -60,12 +60,12 @@ namespace BDBatchReName.Core
         {
             string filelist = JsonConvert.SerializeObject(new[] { new { path = filepath, newname = newfilename } });
             ResultInfo info = Request(NetDiskUrl + "/api/filemanager?opera=rename", "filelist=" + Uri.EscapeDataString(filelist));
-            ExecuteResultInfo executeResult = new ExecuteResultInfo { success = info._errno == 0, errFiles = new List<string>() };
-            if (info.errmsg == null)
+            ExecuteResultInfo executeResult = new ExecuteResultInfo
             {
-                executeResult.errFiles = (JObject.Parse(info.result)["info"] ?? new JArray())
-                    .Where(item => (int)item["errno"] != 0).Select(item => (string)item["path"]).ToList();
-            }
+                success = info._errno == 0,
+                errFiles = info.errmsg != null ? new List<string>() : (JObject.Parse(info.result)["info"] ?? new JArray())
+                    .Where(item => (int)item["errno"] != 0).Select(item => (string)item["path"]).ToList()
+            };
             if (executeResult.success)
                 LogHelper.Info($"重命名成功：{filepath} -> {newfilename}");
             else
