@@ -1,13 +1,4 @@
 using System;
-using System.Dynamic;
-using System.Runtime.Remoting;
-
-using System.Windows;
-
-
-using System.IO.IsolatedStorage;
-using System.Xml.Serialization;
-using System.Xml.XPath;
 
 using BDBatchReName.Core;
 
