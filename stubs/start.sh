@@ -6,9 +6,9 @@ set -eu
 folder=$(realpath "$1")
 port=${2:-8080}
 cd "$(dirname "$0")/.."
-dotnet build 001_BDBatchReNameVNext/src/BDBatchReName.VNext -v q -nologo
+dotnet build src/BDBatchReName.VNext -v q -nologo
 dotnet build stubs/NetDisk -v q -nologo
-out=001_BDBatchReNameVNext/src/BDBatchReName.VNext/bin/Debug/net48
+out=src/BDBatchReName.VNext/bin/Debug/net48
 sed -i "s#key=\"NetDiskUrl\" value=\"[^\"]*\"#key=\"NetDiskUrl\" value=\"http://127.0.0.1:$port\"#" "$out/BDBatchReName.exe.config"
 mono stubs/NetDisk/bin/Debug/net48/NetDisk.exe "$folder" "http://127.0.0.1:$port/" &
 trap 'kill $!' EXIT
